@@ -1095,7 +1095,7 @@ public partial class MainWindow
             // The log gets at most 200 plan lines plus a count of the rest, to keep TxtLog from
             // growing with huge plans.
             foreach (var it in plan.Items.Take(200))
-                Log($"  {(it.Action == UpdateAction.Download ? "+" : "-")} {it.RelPath}  [{it.Reason}]");
+                Log($"  {(it.Action == PlanAction.Download ? "+" : "-")} {it.RelPath}  [{it.Reason}]");
             if (plan.Items.Count > 200) Log($"  … и ещё {plan.Items.Count - 200}");
 
             if (plan.IsEmpty)

@@ -73,7 +73,7 @@ namespace BrideNex.Core
         /// Makes one line for the key active with the value, commenting out its other active lines;
         /// a line already holding this value, even commented, is reused first.
         /// </summary>
-        public void SetValue(string key, string value, bool quoted, bool preserveVariants = false)
+        public void SetValue(string key, string value, bool quoted = false, bool preserveVariants = false)
         {
             var written = quoted ? "\"" + value + "\"" : value;
             int chosen = -1;

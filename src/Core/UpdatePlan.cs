@@ -39,6 +39,8 @@ public class PackInfo
     public int F { get; set; }
 }
 
+public enum PlanAction { Download, Delete }
+
 public class PlanItem
 {
     public PlanAction Action { get; set; }
