@@ -1,5 +1,4 @@
 using System.IO;
-using System.Net.Http;
 
 namespace BrideNex.Core;
 
@@ -15,20 +14,7 @@ public partial class Installer
             return;
         }
 
-        using (var resp = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
-        {
-            resp.EnsureSuccessStatusCode();
-            await using var net = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-            await using var fs = new FileStream(archive, FileMode.Create, FileAccess.Write, FileShare.None, 65536, true);
-            var buf = new byte[65536];
-            int n;
-            while ((n = await net.ReadAsync(buf, ct).ConfigureAwait(false)) > 0)
-            {
-                await fs.WriteAsync(buf.AsMemory(0, n), ct).ConfigureAwait(false);
-                onBytes(n);
-            }
-        }
-
+        await UpdateService.DownloadToFileAsync(_http, url, archive, onBytes, ct).ConfigureAwait(false);
         if (!await MatchesAsync(archive, pack.H, ct).ConfigureAwait(false))
         {
             TryDelete(archive);

@@ -4,13 +4,13 @@ namespace BrideNex.Tests;
 
 /// <summary>
 /// Stand-in for the community's HTTP servers: answers a GET with the bytes a test put under its
-/// address (404 for anything else), or with what <see cref="Respond"/> returns, and records every request.
+/// address (404 for anything else) unless <see cref="Respond"/> answers first, and records every request.
 /// </summary>
 internal sealed class FakeServer : HttpMessageHandler
 {
     public Dictionary<string, byte[]> Files { get; } = new();
     public List<string> Requested { get; } = new();
-    public Func<HttpRequestMessage, HttpResponseMessage>? Respond { get; set; }
+    public Func<HttpRequestMessage, HttpResponseMessage?>? Respond { get; set; }
 
     public HttpClient Client() => new(this);
 
@@ -18,7 +18,7 @@ internal sealed class FakeServer : HttpMessageHandler
     {
         string url = request.RequestUri!.AbsoluteUri;
         lock (Requested) Requested.Add(url);
-        if (Respond is not null) return Respond(request);
+        if (Respond?.Invoke(request) is { } answer) return answer;
         await Task.Yield();
         return Files.TryGetValue(url, out var bytes)
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }
@@ -42,5 +42,16 @@ internal sealed class TempDir : IDisposable
     public void Dispose()
     {
         try { Directory.Delete(Path, true); } catch { }
+    }
+}
+
+/// <summary>Keeps every progress report, synchronously and from any thread.</summary>
+internal sealed class ProgressLog : IProgress<BrideNex.Core.ProgressInfo>
+{
+    public List<BrideNex.Core.ProgressInfo> Reports { get; } = new();
+
+    public void Report(BrideNex.Core.ProgressInfo value)
+    {
+        lock (Reports) Reports.Add(value);
     }
 }

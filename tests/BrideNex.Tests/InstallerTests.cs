@@ -38,14 +38,13 @@ public class InstallerTests
     {
         using var dir = new TempDir();
         var (info, server) = Snapshot();
-        var reports = new List<ProgressInfo>();
+        var reports = new ProgressLog();
 
-        await new Installer(server.Client()).InstallAsync(dir.Path, info, Base,
-            new SyncProgress(reports), CancellationToken.None);
+        await new Installer(server.Client()).InstallAsync(dir.Path, info, Base, reports, CancellationToken.None);
 
         Assert.Equal(new[] { Base + "pack01.zip", Base + "pack02.zip" }, server.Requested.Order());
         Assert.False(Directory.Exists(Path.Combine(dir.Path, Installer.WorkDirName)));
-        Assert.Equal(1, reports[^1].Value);
+        Assert.Equal(1, reports.Reports[^1].Value);
     }
 
     [Fact]
@@ -94,10 +93,5 @@ public class InstallerTests
         info.Packs.AddRange(new[] { 10L, 40L, 30L }.Select(s => new PackInfo { S = s }));
         Assert.Equal(1070, Installer.RequiredSpace(info, 2));
         Assert.Equal(1040, Installer.RequiredSpace(info, 0));
-    }
-
-    private sealed class SyncProgress(List<ProgressInfo> sink) : IProgress<ProgressInfo>
-    {
-        public void Report(ProgressInfo value) { lock (sink) sink.Add(value); }
     }
 }
