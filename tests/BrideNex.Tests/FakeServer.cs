@@ -3,7 +3,7 @@ using System.Net;
 namespace BrideNex.Tests;
 
 /// <summary>
-/// Stand-in for the community's HTTP servers: answers a GET with the bytes a test put under its
+/// Stand-in for the community's HTTP servers: answers a request with the bytes a test put under its
 /// address (404 for anything else) unless <see cref="Respond"/> answers first, and records every request.
 /// </summary>
 internal sealed class FakeServer : HttpMessageHandler
@@ -11,6 +11,8 @@ internal sealed class FakeServer : HttpMessageHandler
     public Dictionary<string, byte[]> Files { get; } = new();
     public List<string> Requested { get; } = new();
     public Func<HttpRequestMessage, HttpResponseMessage?>? Respond { get; set; }
+    /// <summary>How long the server takes to answer; the client's own time-out may run out first.</summary>
+    public TimeSpan Delay { get; set; }
 
     public HttpClient Client() => new(this);
 
@@ -18,8 +20,8 @@ internal sealed class FakeServer : HttpMessageHandler
     {
         string url = request.RequestUri!.AbsoluteUri;
         lock (Requested) Requested.Add(url);
+        await Task.Delay(Delay, ct);
         if (Respond?.Invoke(request) is { } answer) return answer;
-        await Task.Yield();
         return Files.TryGetValue(url, out var bytes)
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }
             : new HttpResponseMessage(HttpStatusCode.NotFound);
