@@ -16,9 +16,13 @@ public class GamePaths
     public string NetworkCfg => Path.Combine(KitserverDir, "network.cfg");
     public string LodmixerDat => Path.Combine(KitserverDir, "lodmixer.dat");
     public string GdbDir => Path.Combine(KitserverDir, "GDB");
+    /// <summary>Отсюда afs2fs берёт файлы вместо содержимого архивов игры.</summary>
+    public string KitserverDatDir => Path.Combine(KitserverDir, "dat");
     public string CommentaryAfs => Path.Combine(Root, "dat", "K_SOUND.AFS");
     /// <summary>Материалы только для лаунчера лежат в папках с подчёркиванием, как _default.</summary>
     public string CommentaryDir => Path.Combine(Root, "_commentary");
+    public string FontsDir => Path.Combine(Root, "_fonts");
+    public string IconsDir => Path.Combine(Root, "_icons");
 
     /// <summary>Есть WE9LEK.exe и kitserver.</summary>
     public bool LooksValid => File.Exists(Exe) && Directory.Exists(KitserverDir);
