@@ -32,12 +32,12 @@ namespace BrideNex.Core
         {
             if (w <= 0 || h <= 0) return null;
             double r = (double)w / h;
-            // A ratio within 0.01 of a known one is labelled; 21:9 gets 0.03 because sizes like
+            // A ratio within 0.01 of a known one is labelled; 21:9 gets 0.04 because sizes like
             // 2560x1080 (2.37) are near, not exactly 21:9.
             return Math.Abs(r - 4.0 / 3) < 0.01 ? "4:3"
                  : Math.Abs(r - 16.0 / 9) < 0.01 ? "16:9"
                  : Math.Abs(r - 16.0 / 10) < 0.01 ? "16:10"
-                 : Math.Abs(r - 21.0 / 9) < 0.03 ? "21:9"
+                 : Math.Abs(r - 21.0 / 9) < 0.04 ? "21:9"
                  : null;
         }
     }
