@@ -10,7 +10,7 @@ namespace BrideNex.Core;
 /// </summary>
 public class HashCache
 {
-    public class Entry
+    private sealed class Entry
     {
         public long Size { get; set; }
         public long WriteTicks { get; set; }
@@ -47,7 +47,6 @@ public class HashCache
 
     public void Store(string relPath, FileInfo file, string hash)
     {
-        file.Refresh();
         lock (_lock)
             _entries[Key(relPath)] = new Entry { Size = file.Length, WriteTicks = file.LastWriteTimeUtc.Ticks, Hash = hash };
     }
