@@ -355,7 +355,9 @@ public partial class MainWindow
             SetStatus("Игра установлена", "Проверяем файлы…");
             SetProgress(" ", 0);
             // The first check after install is deep, so the freshly unpacked files are fully
-            // hashed against the manifest.
+            // hashed against the manifest. The install's busy flag is lowered first, or the check
+            // would return at once and leave Play off.
+            SetBusy(false);
             await RunUpdateAsync(deep: true, silentWhenClean: true, mandatory: true);
 
             EnsureOptionFile();

@@ -98,7 +98,7 @@ public static class LodMixer
         BackupOnce(path);
         System.IO.File.WriteAllBytes(path, b);
         state.Raw = b;
-        state.Preset = preset;
+        state.Preset = preset ?? state.Preset;
         state.CrowdOnAllCameras = crowd;
         return true;
     }

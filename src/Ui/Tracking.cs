@@ -41,16 +41,33 @@ namespace BrideNex.Ui
 
             var descriptor = DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
             descriptor.RemoveValueChanged(tb, OnTextChanged);
+            tb.Loaded -= OnLoaded;
+            tb.Unloaded -= OnUnloaded;
 
             if (GetEm(tb) > 0)
             {
                 descriptor.AddValueChanged(tb, OnTextChanged);
+                // The descriptor holds the TextBlock strongly, so it lets go while the TextBlock is
+                // unloaded and takes it back when it is loaded again.
+                tb.Loaded += OnLoaded;
+                tb.Unloaded += OnUnloaded;
                 // The plain text is kept apart, because after Apply the Text property holds the
-                // split letters, not the source string.
-                tb.SetValue(SourceTextProperty, tb.Text);
+                // split letters, not the source string; Text is read only while no gap was applied yet.
+                if ((double)e.OldValue <= 0) tb.SetValue(SourceTextProperty, tb.Text);
                 Apply(tb);
             }
         }
+
+        private static void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            var descriptor = DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
+            descriptor.RemoveValueChanged(sender, OnTextChanged);
+            descriptor.AddValueChanged(sender, OnTextChanged);
+        }
+
+        private static void OnUnloaded(object sender, RoutedEventArgs e) =>
+            DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock))
+                .RemoveValueChanged(sender, OnTextChanged);
 
         /// <summary>
         /// Fires on every Text change from outside; the new text becomes the source and is split
