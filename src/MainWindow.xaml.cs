@@ -722,14 +722,14 @@ public partial class MainWindow
         }
 
         CardCamera.IsEnabled = true;
-        SldZoom.Minimum = 600;
-        SldZoom.Maximum = 2400;
+        SldZoom.Minimum = ExePatch.ZoomMin;
+        SldZoom.Maximum = ExePatch.ZoomMax;
 
         // Сохранённое значение — поверх найденного в exe
         int zoom = state.Zoom;
         // A saved zoom wins over the value read from the exe, but only inside 600–2400, the
         // slider's range. Anything outside falls back to the exe's current value.
-        if (_settings.CameraZoom is int saved && saved is >= 600 and <= 2400)
+        if (_settings.CameraZoom is int saved && saved is >= ExePatch.ZoomMin and <= ExePatch.ZoomMax)
             zoom = saved;
         SldZoom.Value = zoom;
         TxtZoom.Text = zoom.ToString();
@@ -1012,7 +1012,7 @@ public partial class MainWindow
         int zoom = _config.DefaultCameraZoom;
         // The server value is used only within the slider's 600–2400 range. Otherwise the current
         // value is kept.
-        if (zoom is < 600 or > 2400) return;
+        if (zoom is < ExePatch.ZoomMin or > ExePatch.ZoomMax) return;
         SldZoom.Value = zoom;
         Log($"Дальность камеры взята из настроек сервера: {zoom}");
     }
