@@ -43,8 +43,7 @@ namespace BrideNex
                 if (hNtdll == IntPtr.Zero) return false;
                 // Only ntdll under Wine exports wine_get_version, so a non-zero address means
                 // Wine.
-                nint proc = GetProcAddress(hNtdll, "wine_get_version");
-                return proc != IntPtr.Zero;
+                return GetProcAddress(hNtdll, "wine_get_version") != IntPtr.Zero;
             }
             catch { return false; }
         }

@@ -209,13 +209,13 @@ public partial class MainWindow
 
     private Task<Manifest> FetchManifestWithoutGameAsync()
     {
-        var tmp = new UpdateService(new GamePaths(Path.GetTempPath()), _http, _cache);
-        return tmp.FetchManifestAsync(_config!.ManifestUrl, CancellationToken.None);
+        return new UpdateService(new GamePaths(Path.GetTempPath()), _http, _cache)
+            .FetchManifestAsync(_config!.ManifestUrl, CancellationToken.None);
     }
 
     // Сколько скачивать сразу — из config.json сервера; запасной вариант — 8
     private int InstallParallelism() =>
-        (_config is { InstallParallelism: > 0 } ? _config.InstallParallelism : 0) is var n && n > 0 ? n : 8;
+        _config is { InstallParallelism: > 0 } ? _config.InstallParallelism : 8;
 
     private void UpdateInstallUi()
     {
@@ -504,7 +504,7 @@ public partial class MainWindow
             (TxtIntWidth, "internal.resolution.width"),
             (TxtIntHeight, "internal.resolution.height"),
         };
-        var values = new int[4];
+        var values = new int[boxes.Length];
         for (int i = 0; i < boxes.Length; i++)
         {
             string raw = (boxes[i].Item1.Text ?? "").Trim();
