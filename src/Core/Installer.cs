@@ -103,7 +103,7 @@ public partial class Installer
     private static bool HasOtherFixedDrive(string systemRoot)
     {
         return DriveInfo.GetDrives().Any(d =>
-            d.DriveType == System.IO.DriveType.Fixed
+            d.DriveType == DriveType.Fixed
             && d.IsReady
             && !string.Equals(d.Name, systemRoot, StringComparison.OrdinalIgnoreCase));
     }
@@ -116,7 +116,7 @@ public partial class Installer
     {
         string system = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)) ?? "C:\\";
         var candidates = DriveInfo.GetDrives()
-            .Where(d => d.DriveType == System.IO.DriveType.Fixed && d.IsReady)
+            .Where(d => d.DriveType == DriveType.Fixed && d.IsReady)
             .OrderBy(d => string.Equals(d.Name, system, StringComparison.OrdinalIgnoreCase) ? 1 : 0) // несистемные вперёд
             .ThenByDescending(d => d.AvailableFreeSpace)                                              // больше места вперёд
             .ToList();

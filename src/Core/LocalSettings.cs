@@ -35,14 +35,14 @@ public class LocalSettings
 
     public static string Dir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrideNex");
-    private static string File_ => Path.Combine(Dir, "settings.json");
+    private static string FilePath => Path.Combine(Dir, "settings.json");
 
     public static LocalSettings Load()
     {
         try
         {
-            if (System.IO.File.Exists(File_))
-                return JsonSerializer.Deserialize<LocalSettings>(System.IO.File.ReadAllText(File_)) ?? new LocalSettings();
+            if (File.Exists(FilePath))
+                return JsonSerializer.Deserialize<LocalSettings>(File.ReadAllText(FilePath)) ?? new LocalSettings();
         }
         catch { }
         return new LocalSettings();
@@ -53,7 +53,7 @@ public class LocalSettings
         try
         {
             Directory.CreateDirectory(Dir);
-            System.IO.File.WriteAllText(File_, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch { }
     }

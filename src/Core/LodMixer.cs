@@ -96,7 +96,7 @@ public static class LodMixer
         if (Same(b, state.Raw)) return false;
 
         BackupOnce(path);
-        System.IO.File.WriteAllBytes(path, b);
+        File.WriteAllBytes(path, b);
         state.Raw = b;
         state.Preset = preset ?? state.Preset;
         state.CrowdOnAllCameras = crowd;

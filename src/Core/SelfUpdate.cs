@@ -43,7 +43,7 @@ public static class SelfUpdate
         Verify(tmpExe, info);
 
         var script = Path.Combine(Path.GetTempPath(), "bridenex_update.cmd");
-        System.IO.File.WriteAllText(script, BuildScript(), Encoding.ASCII);
+        File.WriteAllText(script, BuildScript(), Encoding.ASCII);
 
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
         {
@@ -101,7 +101,7 @@ public static class SelfUpdate
         }
 
         // MZ-сигнатура исполняемого файла Windows.
-        using (var fs = System.IO.File.OpenRead(path))
+        using (var fs = File.OpenRead(path))
         {
             if (fs.ReadByte() != 0x4D || fs.ReadByte() != 0x5A) // 'MZ'
             {
@@ -112,7 +112,7 @@ public static class SelfUpdate
 
         if (string.IsNullOrWhiteSpace(info.Sha256)) return;
         using var sha = SHA256.Create();
-        using var fs2 = System.IO.File.OpenRead(path);
+        using var fs2 = File.OpenRead(path);
         var hex = HashCache.Hex(sha.ComputeHash(fs2));
         if (!string.Equals(hex, info.Sha256, StringComparison.OrdinalIgnoreCase))
         {
@@ -154,6 +154,6 @@ public static class SelfUpdate
 
     private static void TryDelete(string path)
     {
-        try { if (System.IO.File.Exists(path)) System.IO.File.Delete(path); } catch { }
+        try { if (File.Exists(path)) File.Delete(path); } catch { }
     }
 }
