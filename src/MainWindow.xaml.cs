@@ -42,7 +42,7 @@ public partial class MainWindow
     private string? _netError;
 
     // Объявление: текст и, если сервер её дал, картинка
-    private bool _newsTextOnly = true;          // полоса с текстом сейчас на экране
+    private bool _newsHasText = true;          // полоса с текстом сейчас на экране
     private bool _newsImagePending;             // ждём ответ от сервера — картинка или её отсутствие
 
     public MainWindow()
@@ -880,9 +880,9 @@ public partial class MainWindow
     // Текст объявления; пустой — полоса с текстом скрывается
     private void SetNewsText(string? text)
     {
-        _newsTextOnly = !string.IsNullOrWhiteSpace(text);
-        TxtNews.Text = _newsTextOnly ? text! : "";
-        NewsTextBox.Visibility = _newsTextOnly ? Visibility.Visible : Visibility.Collapsed;
+        _newsHasText = !string.IsNullOrWhiteSpace(text);
+        TxtNews.Text = _newsHasText ? text! : "";
+        NewsTextBox.Visibility = _newsHasText ? Visibility.Visible : Visibility.Collapsed;
         LayOutNews();
     }
 
@@ -890,7 +890,7 @@ public partial class MainWindow
     private void LayOutNews()
     {
         bool hasImage = ImgNewsCenter.Source is not null;
-        bool wantText = _newsTextOnly;
+        bool wantText = _newsHasText;
 
         // The image fills the centre only when there is no text. With text, it goes to the banner
         // above it instead.
