@@ -42,7 +42,7 @@ public partial class MainWindow
     private string? _netError;
 
     // Объявление: текст и, если сервер её дал, картинка
-    private bool _newsHasText = true;          // полоса с текстом сейчас на экране
+    private bool _newsHasText = true;           // полоса с текстом сейчас на экране
     private bool _newsImagePending;             // ждём ответ от сервера — картинка или её отсутствие
 
     public MainWindow()
